@@ -4,6 +4,8 @@ using MelonLoader;
 using UnityEngine;
 using HoldTheFort;
 
+[assembly: MelonInfo(typeof(EndOfTheWorld.EotwCore), "End Of The World", "1.0.2", "")]
+
 namespace EndOfTheWorld
 {
     /// <summary>End Of The World: a slow ending a save can go through, on top
@@ -134,12 +136,7 @@ namespace EndOfTheWorld
             _volume = c.CreateEntry("Volume", 0.8f, "Volume", "Volume of the mod's sounds (0 to 1).");
 
             // If hooking the save events fails, Ok stays false and nothing else starts.
-            try
-            {
-                FortifyApi.AfterLoad += OnLoaded;
-                FortifyApi.BeforeSave += OnSaving;
-                FortifyApi.Unloaded += OnUnloaded;
-            }
+            try { Link(); }
             catch (Exception ex)
             {
                 Log.Error("End Of The World could not link up with Fortify Your Base: " + ex.Message);
@@ -156,6 +153,19 @@ namespace EndOfTheWorld
             Sfx.Prewarm();
             Log.Msg("End Of The World 1.0.2 ready (Fortify Your Base " + SafeFybVersion() + "). Start it from the Fort app on your phone.");
         }
+
+        // Everything that names HoldTheFort's types stays out of OnInitializeMelon, OnUpdate and
+        // OnGUI: compiling a method loads the assemblies it names, so without HoldTheFort.dll
+        // those would fail before their own checks could run.
+        private static void Link()
+        {
+            FortifyApi.AfterLoad += OnLoaded;
+            FortifyApi.BeforeSave += OnSaving;
+            FortifyApi.Unloaded += OnUnloaded;
+        }
+
+        private static bool InGame() => FortifyApi.InGame;
+        private static bool DataReady() => FortifyApi.DataReady;
 
         private static string SafeFybVersion()
         {
@@ -208,7 +218,7 @@ namespace EndOfTheWorld
             bool ready = false;
             // Any failure reading the API counts as not ready, so World.Update only runs in game
             // with save data loaded.
-            try { ready = FortifyApi.InGame && FortifyApi.DataReady; } catch { }
+            try { ready = InGame() && DataReady(); } catch { }
             if (!ready) return;
             try { World.Update(); } catch (Exception ex) { ErrorOnce("update", ex); }
         }
@@ -219,7 +229,7 @@ namespace EndOfTheWorld
             try
             {
                 // Drawing checks InGame only, not DataReady.
-                if (FortifyApi.InGame)
+                if (InGame())
                 {
                     Hud.Draw();
                     EndScreen.Draw();

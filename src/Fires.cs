@@ -205,7 +205,7 @@ namespace EndOfTheWorld
                         Vector3 at = f.Pos + new Vector3(r.x, 0.05f, r.y);
                         float g = Puffs.R(0.5f, 1f) * f.Size;
                         bool tongue = Random.value < 0.15f;
-                        Puffs.Emit(tongue ? Puffs.Look.Flame : Puffs.Look.Fire, at,
+                        Puffs.Emit(tongue ? Puffs.Look.Flame : Puffs.Look.Ember, at,
                             new Vector3(Puffs.R(-0.2f, 0.2f), Puffs.R(1f, 2.4f), Puffs.R(-0.2f, 0.2f)),
                             tongue ? g * 0.22f : g * 0.6f, tongue ? g * 0.35f : g * 1.3f,
                             Puffs.R(0.45f, 0.9f), 0.95f, 1.8f, 0.6f, 0f);

@@ -235,7 +235,7 @@ namespace EndOfTheWorld
         }
 
         // A copy containing the named node as a root — used for single car parts.
-        public static GameObject Part(string file, string node, Transform parent)
+        public static GameObject Part(string file, string node, Transform parent = null)
         {
             // Loaded without a collider or a parent, since only one node is kept.
             GameObject all = Model(file, null, false);

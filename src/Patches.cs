@@ -9,8 +9,6 @@ using Il2CppScheduleOne.NPCs.Responses;
 using Il2CppScheduleOne.Police;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Quests;
-using Il2CppScheduleOne.VoiceOver;
-using Il2CppSystem.Reflection;
 using UnityEngine;
 
 namespace EndOfTheWorld;

@@ -10,10 +10,8 @@ using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.NPCs.Behaviour;
 using Il2CppScheduleOne.Police;
 using Il2CppScheduleOne.Quests;
-using Il2CppSystem.Reflection;
 using UnityEngine;
 using UnityEngine.AI;
-using ObjectType = Il2CppSystem.Type;
 
 namespace EndOfTheWorld;
 

@@ -147,7 +147,7 @@ namespace EndOfTheWorld
         public static void Reset() { _buildings.Clear(); _scanned = false; }
 
         // Buildings within a band of a position, shops optionally only.
-        public static List<Building> Around(Vector3 p, float min, float max, bool? shop)
+        public static List<Building> Around(Vector3 p, float min, float max, bool? shop = null)
         {
             var list = new List<Building>();
             foreach (var b in Buildings)

@@ -17,7 +17,7 @@ namespace EndOfTheWorld
         static GameObject _root;
         static bool _built;
 
-        public static void Prewarm() { }
+        public static void Prewarm() { Ready(); }
 
         /// <summary>
         /// Builds every clip on first use, once. A throw in Build, or every clip failing, leaves it
@@ -75,7 +75,7 @@ namespace EndOfTheWorld
         }
 
         public static AudioSource At(Vector3 pos, string name, float volume, float range = 60f,
-                                     bool loop = false, float pitch = 1f, Transform follow = null)
+                                     bool loop = false, float pitch = 1f, Transform follow = null, float minDist = 3f)
         {
             var c = Clip(name);
             if (c == null) return null;
@@ -89,8 +89,8 @@ namespace EndOfTheWorld
                 // Spatial sources play at half the clamped volume of Ui.
                 src.clip = c; src.loop = loop; src.volume = SafeMath.Clamp01(volume * EotwCore.Volume) * 0.5f;
                 src.pitch = pitch; src.spatialBlend = 1f; src.rolloffMode = AudioRolloffMode.Linear;
-                // Linear rolloff: full volume within 3 units, silent at range.
-                src.minDistance = 3f; src.maxDistance = range; src.dopplerLevel = 0f;
+                // Linear rolloff: full volume within minDist units, silent at range.
+                src.minDistance = minDist; src.maxDistance = range; src.dopplerLevel = 0f;
                 src.Play();
                 // Pitch is floored at 0.3 so a tiny or negative pitch can't give a huge or
                 // negative lifetime. A 9 s siren at pitch 2 is destroyed after 4.8 s. Looping

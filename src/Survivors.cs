@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Il2CppScheduleOne.Combat;
 using Il2CppScheduleOne.PlayerScripts;
-using Il2CppScheduleOne.Tiles;
 using UnityEngine;
 using UnityEngine.AI;
 
