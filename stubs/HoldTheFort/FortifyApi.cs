@@ -74,6 +74,8 @@ namespace HoldTheFort
             Unloaded?.Invoke();
             InGame = DataReady = false;
             _data = new();
+            // A new session begins with nothing shared.
+            Shared.Clear();
         }
 
         internal static void Saving()
@@ -264,19 +266,13 @@ namespace HoldTheFort
 
         internal static void Watch()
         {
-            var now = new HashSet<GameObject>();
             foreach (var prop in Property.OwnedProperties)
             {
                 if (prop == null) continue;
                 var box = prop.propertyBoundsColliders[0];
                 foreach (var g in Threats(prop, box.transform.TransformPoint(box.center)))
-                {
-                    if (g == null || !now.Add(g) || Engaged.Contains(g)) continue;
-                    Out.Line($"[HoldTheFort] Your crew at {prop.PropertyName} engages {g.name}.");
-                }
+                    if (g != null && Engaged.Add(g)) Out.Line($"[HoldTheFort] Your crew at {prop.PropertyName} engages {g.name}.");
             }
-            Engaged.Clear();
-            Engaged.UnionWith(now);
         }
     }
 }

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using GameStandIn;
 
@@ -148,6 +149,14 @@ namespace MelonLoader
                     if (!string.IsNullOrEmpty(e.Description)) sb.Append("# ").AppendLine(e.Description);
                     sb.Append(e.Identifier).Append(" = ").AppendLine(e.Text);
                 }
+                sb.AppendLine();
+            }
+            // Sections of the file that no melon here made are kept as they were.
+            foreach (var group in Stored.GroupBy(kv => kv.Key.Substring(0, kv.Key.IndexOf('.'))))
+            {
+                if (Categories.Exists(c => c.Identifier == group.Key)) continue;
+                sb.Append('[').Append(group.Key).AppendLine("]");
+                foreach (var kv in group) sb.Append(kv.Key.Substring(group.Key.Length + 1)).Append(" = ").AppendLine(kv.Value);
                 sb.AppendLine();
             }
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));

@@ -26,12 +26,14 @@ namespace EndOfTheWorld.Tests
         {
             Directory.CreateDirectory(Dir);
             Directory.SetCurrentDirectory(Dir);
-            if (_defaults != null) File.WriteAllText(MelonLoader.MelonPreferences.FilePath, With(_defaults, settings));
+            bool first = _defaults == null;
+            if (!first) File.WriteAllText(MelonLoader.MelonPreferences.FilePath, With(_defaults, settings));
             UnityEngine.Random.InitState(7);
             _mark = Out.Lines.Count;
             MelonLoader.Loader.Start(options.Concat(new[] { "--save", "s" + ++_saves, Host, Mod }).ToArray());
             _defaults ??= File.ReadAllText(MelonLoader.MelonPreferences.FilePath);
-            if (settings != null) Start(settings, options);
+            // The first start writes the defaults; the settings take a second.
+            if (first && settings != null) Start(settings, options);
         }
 
         private static string With(string cfg, string[] settings)
@@ -54,6 +56,15 @@ namespace EndOfTheWorld.Tests
 
         /// <summary>All printed since the last start.</summary>
         public static string Since => string.Join("\n", Out.Lines.Skip(_mark));
+
+        /// <summary>Where the nearest prompt of the mod is, for walking to it.</summary>
+        public static (float x, float z) NearestUsable()
+        {
+            var me = Il2CppScheduleOne.PlayerScripts.Player.Local.transform.position;
+            var p = UnityEngine.GameObject.Live.Where(g => g.name.StartsWith("EOTW_eotw_loot"))
+                .OrderBy(g => UnityEngine.Vector3.Distance(g.transform.position, me)).First().transform.position;
+            return (p.x, p.z);
+        }
 
         /// <summary>Begins the end as a player does.</summary>
         public static string Begin() => Do("tap End Of The World", "click BEGIN THE END");

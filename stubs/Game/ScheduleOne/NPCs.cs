@@ -181,7 +181,7 @@ namespace Il2CppScheduleOne.NPCs.Responses
 namespace Il2CppScheduleOne.Combat
 {
     /// <summary>Fights one target: closes in, then hits it once a second while in reach (2 m bare
-    /// handed or with a melee weapon, 25 m with a gun).</summary>
+    /// handed or with a melee weapon, 25 m with a gun, which may miss).</summary>
     public class CombatBehaviour : MonoBehaviour
     {
         public bool Active { get; private set; }
@@ -218,6 +218,8 @@ namespace Il2CppScheduleOne.Combat
             me.Movement.FacePoint(Target.transform.position);
             if (Time.time < _nextHit) return;
             _nextHit = Time.time + 1f;
+            // A gun hits less often the farther the target is.
+            if (gun != null && Random.value > Mathf.Lerp(gun.HitChance_MinRange, gun.HitChance_MaxRange, dist / 25f)) return;
             bool taser = Weapon != null && Weapon.Contains("Taser");
             float damage = gun != null ? gun.Damage : taser ? 25f : Weapon == null ? 8f : 12f;
             var npc = Target.GetComponent<NPCs.NPC>();

@@ -50,6 +50,8 @@ namespace GameStandIn
             Register("sleep", "", a =>
             {
                 Clock.Sleep();
+                // Sleep heals.
+                Player.Local.Health.CurrentHealth = 100f;
                 Engine.Frame();
                 Out.Line("[game] You sleep. It is " + Clock.Text + ".");
             });
@@ -76,6 +78,8 @@ namespace GameStandIn
                 Input.Down.Add(k);
                 Input.Held.Add(k);
                 if (a.Length > 1 && a[1] == "shift") Input.Held.Add(KeyCode.LeftShift);
+                Engine.Frame();
+                // A second frame, so the screen shows what the key did.
                 Engine.Frame();
             });
             Register("hit", "NAME [DAMAGE]", a =>
