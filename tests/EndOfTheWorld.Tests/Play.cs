@@ -66,6 +66,20 @@ namespace EndOfTheWorld.Tests
             return (p.x, p.z);
         }
 
+        /// <summary>Lets time pass, a second at a time, until the condition holds or the time is up.</summary>
+        public static string WaitFor(System.Func<bool> until, int seconds = 120)
+        {
+            int from = Out.Lines.Count;
+            for (int i = 0; i < seconds && !until(); i++) Commands.Run("wait 1");
+            return string.Join("\n", Out.Lines.Skip(from));
+        }
+
+        /// <summary>The mod's actors on a side, on the map.</summary>
+        public static List<Actor> Of(Side side) => People.List.Where(a => a.Side == side && !a.Dormant).ToList();
+
+        /// <summary>Walks to a spot and presses the use key there.</summary>
+        public static string Use(UnityEngine.Vector3 at) => Do(FormattableString.Invariant($"goto {at.x} {at.z}"), "key E");
+
         /// <summary>Begins the end as a player does.</summary>
         public static string Begin() => Do("tap End Of The World", "click BEGIN THE END");
     }

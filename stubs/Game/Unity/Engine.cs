@@ -53,9 +53,12 @@ namespace UnityEngine
         public static bool Button(Rect r, string text)
         {
             Frame.Add(new Item { R = r, Text = text, Button = true, Enabled = enabled, Alpha = color.a });
-            if (!enabled || Click == null || !string.Equals(Click, text?.Trim(), System.StringComparison.OrdinalIgnoreCase)) return false;
+            if (!enabled || Click == null || !string.Equals(Click, Words(text), System.StringComparison.OrdinalIgnoreCase)) return false;
             Click = null;
             return true;
         }
+
+        /// <summary>The label as typed: words with single spaces.</summary>
+        internal static string Words(string s) => string.Join(" ", (s ?? "").Split(' ', System.StringSplitOptions.RemoveEmptyEntries));
     }
 }
