@@ -1,7 +1,5 @@
 // Stand-in for Il2CppInterop, the layer that lets managed mods see the game's native objects:
 // every wrapped object has a native pointer and can be cast to what it really is.
-using System.Collections.Generic;
-
 namespace Il2CppInterop.Runtime.InteropTypes
 {
     public class Il2CppObjectBase
@@ -37,6 +35,5 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public Il2CppReferenceArray(long size) { Items = new T[size]; }
         public int Length => Items.Length;
         public T this[int i] { get => Items[i]; set => Items[i] = value; }
-        internal IEnumerable<T> All => Items;
     }
 }

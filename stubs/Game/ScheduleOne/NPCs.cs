@@ -100,7 +100,6 @@ namespace Il2CppScheduleOne.NPCs
         public const float WalkSpeed = 1.4f;
         public readonly NPCSpeedController SpeedController = new();
         private Vector3? _goal;
-        public bool HasDestination => _goal != null;
 
         public void SetDestination(Vector3 p) { _goal = p; }
         public void Stop() { _goal = null; }

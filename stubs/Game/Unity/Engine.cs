@@ -21,9 +21,8 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        E = 101, F = 102, Q = 113, RightShift = 303, LeftShift = 304,
+        None = 0, Escape = 27, Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        E = 101, RightShift = 303, LeftShift = 304,
     }
 
     public static class Input
@@ -33,7 +32,7 @@ namespace UnityEngine
         public static bool GetKey(KeyCode k) => Held.Contains(k);
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter }
 
     public static class GUI
     {

@@ -8,7 +8,7 @@ using Il2CppInterop.Runtime.InteropTypes;
 namespace UnityEngine
 {
     public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32 }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Cylinder, Cube, Quad }
 
     public class Object : Il2CppObjectBase
     {
@@ -90,7 +90,6 @@ namespace UnityEngine
         internal bool KeepOnLoad;
         private bool _active = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -105,7 +104,6 @@ namespace UnityEngine
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool on) { _active = on; }
-        public GameObject gameObject => this;
 
         public T AddComponent<T>() where T : Component, new()
         {
@@ -264,7 +262,6 @@ namespace UnityEngine
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == null) p = null;

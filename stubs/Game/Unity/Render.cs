@@ -29,13 +29,7 @@ namespace UnityEngine
         internal static Mesh Primitive(PrimitiveType t)
         {
             if (Prims.TryGetValue(t, out var m)) return m;
-            Vector3 size = t switch
-            {
-                PrimitiveType.Cylinder or PrimitiveType.Capsule => new Vector3(1f, 2f, 1f),
-                PrimitiveType.Quad => new Vector3(1f, 1f, 0f),
-                PrimitiveType.Plane => new Vector3(10f, 0f, 10f),
-                _ => Vector3.one,
-            };
+            Vector3 size = t == PrimitiveType.Cylinder ? new Vector3(1f, 2f, 1f) : t == PrimitiveType.Quad ? new Vector3(1f, 1f, 0f) : Vector3.one;
             return Prims[t] = new Mesh { name = t.ToString(), bounds = new Bounds(Vector3.zero, size) };
         }
     }
@@ -99,9 +93,7 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         private byte[] _data;
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; }
-        public int width { get; }
-        public int height { get; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { }
         public void LoadRawTextureData(Il2CppStructArray<byte> data) { _data = data.Items; }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) _data = null; }
     }
