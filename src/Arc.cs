@@ -241,7 +241,7 @@ namespace EndOfTheWorld
             // Read the stage before clearing _nightDay, because StageOf(n) is what decides the
             // dawn handling.
             int n = _nightDay; Stage st = StageOf(n);
-            _nightDay = 0; Waves.Clear();
+            _nightDay = 0; Waves.Clear(); Zombies.Reset();
             if (st is Stage.Infection or Stage.Final)
             {
                 // Max keeps the count from dropping if an earlier night is survived again.
@@ -271,13 +271,13 @@ namespace EndOfTheWorld
 
         // ---------- Admin "Wave Now" ----------
 
-        /// <summary>Force the next wave. If tonight isn't a zombie night it spawns a small wave anyway so you can see them.</summary>
+        /// <summary>Force the next wave. By day, or if tonight isn't a zombie night, it spawns a small wave anyway so you can see them.</summary>
         public static void DevWaveNow()
         {
-            if (_nightDay == 0) BeginNight(Day);
+            if (_nightDay == 0 && IsNight) BeginNight(Day);
             if (!WaveNight)
             {
-                EotwCore.Msg("Dev: tonight isn't a zombie night (stage " + Name(NightStage) + ").");
+                EotwCore.Msg("Dev: no zombie night is on (stage " + Name(NightStage) + ").");
                 Zombies.SendWave(1, 1, Mathf.Max(1, ZombieNight(Day)), false);
                 return;
             }
@@ -370,10 +370,11 @@ namespace EndOfTheWorld
         }
 
         /// <summary>
-        /// The bribe holds only while the arc day equals the day it was paid; once the arc day
-        /// advances, it lapses.
+        /// The bribe holds only while tonight's day (the night's own day after midnight, the arc
+        /// day otherwise) equals the one it was paid for, so it lapses at that night's dawn.
         /// </summary>
-        public static bool Bribed => State.S.BribedDay == Arc.Day;
+        public static bool Bribed => State.S.BribedDay == Tonight;
+        static int Tonight => Arc.NightNumber > 0 ? Arc.NightNumber : Arc.Day;
 
         public static void Update()
         {
@@ -572,7 +573,7 @@ namespace EndOfTheWorld
 
         public static void Bribe()
         {
-            State.S.BribedDay = Arc.Day;
+            State.S.BribedDay = Tonight;
             HoldTheFort.FortifyApi.Notify("Checkpoint", "Paid off. The night patrols won't shoot you tonight.");
             EotwCore.Msg("Checkpoint: bribe paid for tonight.");
         }

@@ -42,8 +42,8 @@ internal static class Guest
             }
             catch { _stage = Stage.None; }
         }
-        // Sky is left alone while no other mod reports an active stage.
-        if (_stage == Stage.None) return;
+        // With no active stage shared, the sky goes back as the host's does, with no lightning.
+        if (_stage == Stage.None) { Sky.Update(Stage.None, false); return; }
         Sky.Update(_stage, _night);
         Sky.Lightning(_stage);
     }

@@ -494,6 +494,7 @@ internal static class People
         a.Target = null;
         a.HasGoal = false;
         StandDown(a);
+        try { if (a.Loop != null) { UnityEngine.Object.Destroy(a.Loop.gameObject); a.Loop = null; } } catch { }
         Looks.Remove(a);
         try { a.Npc.SetVisible(false, true); } catch { }
         a.Hidden = true;

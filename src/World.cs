@@ -353,6 +353,7 @@ namespace EndOfTheWorld
 
             var s = State.S;
             s.Active = false;
+            Guest.Share();
             s.Ending = "";
             s.Outcome = outcome;
             s.TimesEnded++;

@@ -21,7 +21,8 @@ namespace EndOfTheWorld
         {
             // Six on the first wave of the first night, two more each night and one more each
             // wave, twice that on the final night, times ZombieNumbers. Night 2, wave 3 gives
-            // 6 + 2 + 2 = 10; the final night's sixth wave after three nights gives 2 * 15 = 30.
+            // 6 + 2 + 2 = 10; the final night (night 4 after three infection nights), wave 6, gives
+            // 2 * (6 + 6 + 5) = 34.
             float n = 6f + 2f * (zombieNight - 1) + (wave - 1);
             if (final) n *= 2f;
             int count = Mathf.Max(1, Mathf.RoundToInt(n * EotwCore.ZombieNumbers));

@@ -91,6 +91,9 @@ namespace EndOfTheWorld.Tests
             foreach (string b in new[] { "[Dev: next day]", "[Dev: 7:55 PM]", "[Dev: wave now]", "[Dev: strike]", "[Dev: final day]" })
                 Assert.Contains(b, status);
             Assert.Contains("Dev: jumped to day 7 (The final night).", Play.Do("click Dev: final day"));
+            string wave = Play.Do("click Dev: wave now", "wait 2");
+            Assert.Contains("Zombies: wave 1 of 1", wave);
+            Assert.DoesNotContain("NIGHT", wave);
         }
 
         [Fact]
@@ -100,11 +103,14 @@ namespace EndOfTheWorld.Tests
             Play.Begin();
             Play.Do("wait 2");
             Assert.Equal("1|2|0|1", FortifyApi.SharedState("eldelio.eotw"));
+            Play.Do("tap End Of The World", "click End it now", "click Yes, end it");
+            Assert.Equal("0", FortifyApi.SharedState("eldelio.eotw"));
 
             Play.Start(null, "--guest");
             Assert.Contains("picture weight 0.00", Play.Do("wait 2", "look"));
             Play.Do("share 1|6|1|7", "wait 10");
             Assert.Matches(@"EOTW_Grade: picture weight 0\.[4-9]", Play.Do("look"));
+            Assert.Contains("picture weight 0.00", Play.Do("share 0", "wait 12", "look"));
         }
 
         [Fact]

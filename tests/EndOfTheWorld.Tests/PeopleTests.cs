@@ -118,6 +118,8 @@ namespace EndOfTheWorld.Tests
             Assert.Equal(1200f, Cash);
             Play.Do("click Leave", "goto -50 -10", "time 21:30");
             Assert.DoesNotContain("begins a foot pursuit", Play.Do("wait 10"));
+            Play.Do("time 23:59", "wait 11");
+            Assert.True(Cops.Bribed);
 
             Play.Start(new[] { "CopLethality = \"NonLethal\"" });
             Play.Begin();

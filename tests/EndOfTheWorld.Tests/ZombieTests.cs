@@ -39,6 +39,10 @@ namespace EndOfTheWorld.Tests
             var hunter = Play.Of(Side.Zombie).First(z => z.Target == Player.Local.gameObject);
             Assert.True(Vector3.Distance(hunter.Pos, Player.Local.transform.position) < 20f);
             Assert.True(hunter.Npc.Behaviour.CombatBehaviour.Active);
+            Assert.True(Zombies.Queued > 0);
+            float dawn = Time.unscaledTime;
+            Play.Do("sleep", "wait 10");
+            Assert.DoesNotContain(Play.Of(Side.Zombie), z => z.Spawned > dawn);
         }
 
         [Fact]
@@ -53,6 +57,7 @@ namespace EndOfTheWorld.Tests
             Assert.Contains(Play.Of(Side.Zombie), z => z.Loop != null && z.Loop.isPlaying);
             Play.Do("sleep", "wait 1");
             Assert.InRange(Play.Of(Side.Zombie).Count(z => Vector3.Distance(z.Pos, Player.Local.transform.position) > 25f), 0, 2);
+            Assert.All(People.List.Where(a => a.Dormant), a => Assert.Null(a.Loop));
         }
 
         [Fact]
