@@ -379,7 +379,7 @@ internal static class People
     {
         if (a == null) return;
         var n = a.Npc;
-        try { if (a.Loop != null) UnityEngine.Object.Destroy(a.Loop.gameObject); } catch { }
+        StopLoop(a);
         Looks.Remove(a);
         if (n != null)
         {
@@ -476,13 +476,15 @@ internal static class People
 
     private static void OnDown(Actor a)
     {
-        try
-        {
-            if (a.Loop != null) { UnityEngine.Object.Destroy(a.Loop.gameObject); a.Loop = null; }
-        }
-        catch { }
+        StopLoop(a);
         if (a.Side == Side.Zombie) State.S.ZombiesDown++;
         World.OnActorDown(a);
+    }
+
+    /// <summary>Stops and destroys the actor's looping sound (a zombie's groan), if any.</summary>
+    public static void StopLoop(Actor a)
+    {
+        try { if (a.Loop != null) { UnityEngine.Object.Destroy(a.Loop.gameObject); a.Loop = null; } } catch { }
     }
 
     public static void PutAway(Actor a)
@@ -494,7 +496,7 @@ internal static class People
         a.Target = null;
         a.HasGoal = false;
         StandDown(a);
-        try { if (a.Loop != null) { UnityEngine.Object.Destroy(a.Loop.gameObject); a.Loop = null; } } catch { }
+        StopLoop(a);
         Looks.Remove(a);
         try { a.Npc.SetVisible(false, true); } catch { }
         a.Hidden = true;

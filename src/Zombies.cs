@@ -124,7 +124,7 @@ namespace EndOfTheWorld
             if (a.Kind == Kind.Brute)
                 try { a.Npc.Health.MaxHealth = 200f; a.Npc.Health.RestoreHealth(); } catch { }
             // A low groan that follows it until it goes down or is given back.
-            try { if (a.Loop != null) Object.Destroy(a.Loop.gameObject); } catch { }
+            People.StopLoop(a);
             a.Loop = Sfx.At(a.Pos, "groan" + Random.Range(1, 4), 0.35f, 18f, true, Random.Range(0.8f, 1.1f), a.Npc.transform);
             a.NextNoise = Time.unscaledTime + Random.Range(3f, 10f);
         }
