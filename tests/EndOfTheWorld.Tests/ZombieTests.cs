@@ -84,7 +84,8 @@ namespace EndOfTheWorld.Tests
             float health = runner.Npc.Health.Health;
             Play.Do($"hit {runner.Name} 20");
             Assert.Equal(health - 24f, runner.Npc.Health.Health);
-            Assert.Contains("[HoldTheFort] Your crew at Your place engages", Play.Do("wait 4"));
+            Play.Do("wait 4");
+            Assert.Contains($"[HoldTheFort] Your crew at Your place engages {runner.Npc.gameObject.name}.", Play.Since);
         }
 
         [Fact]
