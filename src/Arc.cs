@@ -281,11 +281,10 @@ namespace EndOfTheWorld
                 Zombies.SendWave(1, 1, Mathf.Max(1, ZombieNight(Day)), false);
                 return;
             }
-            // move the next wave to now; the tick sends it
-            if (_wave < Waves.Count) { Waves[_wave] = SinceEight(Minute); return; }
-            // All waves are already out, so the last wave number is sent again.
-            _wave = Mathf.Max(0, Waves.Count - 1);
-            Zombies.SendWave(_wave + 1, _waveCount, ZombieNight(_nightDay), FinalNight);
+            // move the next wave to now; the tick sends it, but none past 4:00 am, so then it goes at once
+            if (_wave < Waves.Count) { if (SinceEight(Minute) <= 480) { Waves[_wave] = SinceEight(Minute); return; } _wave++; }
+            // Once all waves are out, the last wave number is sent again.
+            Zombies.SendWave(_wave, _waveCount, ZombieNight(_nightDay), FinalNight);
         }
 
         /// <summary>Clear the current night so it begins again on the next tick.</summary>

@@ -169,9 +169,9 @@ namespace EndOfTheWorld
         // The puffs live under a root kept by DontDestroyOnLoad, so they outlive a scene change.
         public static void Clear()
         {
-            // Puffs whose quads were destroyed are still pushed to Spare.
+            // Puffs whose quads were destroyed are dropped, as in Update, not pushed to Spare.
             foreach (var p in Live) if (p.Go != null) p.Go.SetActive(false);
-            foreach (var p in Live) Spare.Push(p);
+            foreach (var p in Live) if (p.Go != null) Spare.Push(p);
             Live.Clear();
         }
 

@@ -49,10 +49,11 @@ namespace EndOfTheWorld
         /// <summary>A fire. Barrels are always added. Other sources respect the fire cap.</summary>
         public static bool Start(Vector3 at, float seconds, float size, bool barrel = false, GameObject owner = null)
         {
-            // The cap counts every fire but only evicts non-barrel ones, oldest first. If every
-            // fire is a barrel, the start fails. With the cap at 0 and no car fire burning, every
-            // non-barrel start returns false.
-            if (!barrel && All.Count >= EotwCore.MaxFires)
+            // The cap counts every fire but only evicts non-barrel ones, oldest first, and not for
+            // a start that extends a fire nearby. If every fire is a barrel, the start fails.
+            // With the cap at 0 and no car fire burning, every non-barrel start that extends no
+            // fire returns false.
+            if (!barrel && All.Count >= EotwCore.MaxFires && !All.Exists(f => (f.Pos - at).sqrMagnitude < 6.25f))
             {
                 Fire oldest = null;
                 foreach (Fire f in All)

@@ -115,8 +115,9 @@ namespace EndOfTheWorld
             for (int i = 0; i < n; i++)
             {
                 var pick = Weighted(table);
-                // max + 1 because the integer Range excludes its top.
-                if (Give(pick.id, Random.Range(pick.min, pick.max + 1), out var nm)) got.Add(nm);
+                // max + 1 because the integer Range excludes its top. A draw with no room is
+                // listed with its no-room name.
+                if (Give(pick.id, Random.Range(pick.min, pick.max + 1), out var nm) || nm != null) got.Add(nm);
             }
             // Some cash, occasionally.
             if (Random.value < 0.35f)

@@ -294,13 +294,15 @@ namespace EndOfTheWorld
                 float pop = rnd.NextDouble() < 0.0016 ? (float)(rnd.NextDouble() * 0.9 + 0.3) : 0f;
                 d[i] = SafeMath.Clamp(band * 1.7f + pop, -1f, 1f);
             }
-            // loop-friendly: crossfade the top and bottom ends together
+            // loop-friendly: crossfade the top and bottom ends together, then drop the tail so the
+            // loop runs on from the last kept sample into the first
             const int fade = (int)(0.1 * Rate);
             for (int i = 0; i < fade; i++)
             {
                 float k = i / (float)fade;
                 d[i] = d[i] * k + d[n - fade + i] * (1 - k);
             }
+            System.Array.Resize(ref d, n - fade);
             return d;
         }
 

@@ -94,6 +94,12 @@ namespace EndOfTheWorld.Tests
             string wave = Play.Do("click Dev: wave now", "wait 2");
             Assert.Contains("Zombies: wave 1 of 1", wave);
             Assert.DoesNotContain("NIGHT", wave);
+            // Past 4:00 am, when the tick sends none, the next wave goes at once.
+            Play.Do("time 20:00", "wait 2", "time 04:30", "wait 2", "key Alpha7 shift");
+            Assert.Contains("Zombies: wave 1 of 6", Play.Do("click Dev: wave now", "wait 2"));
+            // Once all waves are out, the last one goes again, and only once.
+            Play.Do("key Alpha7 shift", "click Dev: final day", "key Escape", "time 20:00", "wait 2", "time 03:20", "wait 5", "key Alpha7 shift");
+            Assert.Single(Play.Do("click Dev: wave now", "wait 2").Split('\n'), l => l.Contains("wave 6 of 6"));
         }
 
         [Fact]

@@ -139,6 +139,11 @@ namespace EndOfTheWorld.Tests
             Assert.Contains("[notice] Scavenged:", found);
             Assert.Single(State.S.LootTaken);
             Assert.DoesNotContain("Scavenged", Play.Do("key E"));
+            // With full pockets, the pile says what did not fit.
+            foreach (var s in PlayerSingleton<PlayerInventory>.Instance.Slots)
+                s.ItemInstance = new Il2CppScheduleOne.ItemFramework.ItemInstance { Definition = new() { Name = "Brick", StackLimit = 1 }, Quantity = 1 };
+            (x, z) = Play.NearestUsable(1);
+            Assert.Contains("(no room in your pockets)", Play.Use(new Vector3(x, 0f, z)));
         }
     }
 }

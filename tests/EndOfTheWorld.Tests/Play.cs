@@ -57,12 +57,12 @@ namespace EndOfTheWorld.Tests
         /// <summary>All printed since the last start.</summary>
         public static string Since => string.Join("\n", Out.Lines.Skip(_mark));
 
-        /// <summary>Where the nearest prompt of the mod is, for walking to it.</summary>
-        public static (float x, float z) NearestUsable()
+        /// <summary>Where the nearest prompt of the mod is (past the first <paramref name="skip"/>), for walking to it.</summary>
+        public static (float x, float z) NearestUsable(int skip = 0)
         {
             var me = Il2CppScheduleOne.PlayerScripts.Player.Local.transform.position;
             var p = UnityEngine.GameObject.Live.Where(g => g.name.StartsWith("EOTW_eotw_loot"))
-                .OrderBy(g => UnityEngine.Vector3.Distance(g.transform.position, me)).First().transform.position;
+                .OrderBy(g => UnityEngine.Vector3.Distance(g.transform.position, me)).Skip(skip).First().transform.position;
             return (p.x, p.z);
         }
 
