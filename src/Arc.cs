@@ -281,9 +281,11 @@ namespace EndOfTheWorld
                 Zombies.SendWave(1, 1, Mathf.Max(1, ZombieNight(Day)), false);
                 return;
             }
-            // move the next wave to now; the tick sends it, but none past 4:00 am, so then it goes at once
-            if (_wave < Waves.Count) { if (SinceEight(Minute) <= 480) { Waves[_wave] = SinceEight(Minute); return; } _wave++; }
-            // Once all waves are out, the last wave number is sent again.
+            // move the next wave to now; the tick sends it, but none past 4:00 am
+            int now = SinceEight(Minute);
+            if (_wave < Waves.Count && now <= 480) { Waves[_wave] = now; return; }
+            // Past 4:00 am the next wave goes at once; once all waves are out, the last is sent again.
+            _wave = Mathf.Min(_wave + 1, Waves.Count);
             Zombies.SendWave(_wave, _waveCount, ZombieNight(_nightDay), FinalNight);
         }
 
