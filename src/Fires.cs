@@ -77,10 +77,10 @@ namespace EndOfTheWorld
             try
             {
                 RaycastHit h;
-                // Casts from 1.5 m above down 6 m, so ground up to 4.5 m below is found. Mask -5
-                // clears only layer 2 (Ignore Raycast), and triggers are skipped. On a miss the
+                // Casts from 1.5 m above down 6 m, so ground up to 4.5 m below is found. The default
+                // layers leave out Ignore Raycast, and triggers are skipped. On a miss the
                 // given point is kept.
-                if (Physics.Raycast(at + Vector3.up * 1.5f, Vector3.down, out h, 6f, -5,
+                if (Physics.Raycast(at + Vector3.up * 1.5f, Vector3.down, out h, 6f, Physics.DefaultRaycastLayers,
                     QueryTriggerInteraction.Ignore))
                     at = h.point;
             }
@@ -138,7 +138,7 @@ namespace EndOfTheWorld
             try
             {
                 RaycastHit h;
-                if (Physics.Raycast(at + Vector3.up * 2f, Vector3.down, out h, 6f, -5,
+                if (Physics.Raycast(at + Vector3.up * 2f, Vector3.down, out h, 6f, Physics.DefaultRaycastLayers,
                     QueryTriggerInteraction.Ignore))
                     at = h.point;
                 drum.transform.position = at;

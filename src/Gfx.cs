@@ -49,9 +49,8 @@ namespace EndOfTheWorld
                     m.SetFloat("_Surface", 1f);
                     m.SetFloat("_Blend", additive ? 2f : 0f);
                     m.SetOverrideTag("RenderType", "Transparent");
-                    m.SetInt("_SrcBlend", 5);            // SrcAlpha
-                    // BlendMode One (1) for additive, OneMinusSrcAlpha (10) otherwise.
-                    m.SetInt("_DstBlend", additive ? 1 : 10);
+                    m.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
+                    m.SetInt("_DstBlend", (int)(additive ? UnityEngine.Rendering.BlendMode.One : UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha));
                     m.SetInt("_ZWrite", 0);
                     m.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
                     if (additive) m.EnableKeyword("_BLENDMODE_ADD");

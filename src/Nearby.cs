@@ -164,7 +164,7 @@ namespace EndOfTheWorld
                 d /= dist;
                 // The ray runs from 0.6 m out to 0.2 m short of the target, so both bodies are
                 // skipped. At 10 m it covers 0.6 to 9.8.
-                if (!Physics.Raycast(from + d * 0.6f, d, out var hit, dist - 0.8f, ~0, QueryTriggerInteraction.Ignore))
+                if (!Physics.Raycast(from + d * 0.6f, d, out var hit, dist - 0.8f, Physics.AllLayers, QueryTriggerInteraction.Ignore))
                     return true;
                 // A hit on the given root's hierarchy still counts as a clear line.
                 return ignoreRoot != null && hit.collider != null && hit.collider.transform.root == ignoreRoot;

@@ -210,7 +210,7 @@ namespace EndOfTheWorld
                 UnityEngine.AI.NavMeshHit h;
                 // Sampling starts 2 m above the wish, looks up to 10 m for navmesh, and includes
                 // all areas.
-                try { if (!UnityEngine.AI.NavMesh.SamplePosition(wish + Vector3.up * 2f, out h, 10f, -1)) continue; }
+                try { if (!UnityEngine.AI.NavMesh.SamplePosition(wish + Vector3.up * 2f, out h, 10f, UnityEngine.AI.NavMesh.AllAreas)) continue; }
                 catch { continue; }
                 var p = h.position;
                 // This rejects spots on another floor or level more than 12 m above or below the
@@ -246,9 +246,9 @@ namespace EndOfTheWorld
                 var dir = (p + Vector3.up * 1.4f) - eye;
                 float len = dir.magnitude;
                 // The ray stops 0.5 m short so it does not hit the target spot's own surroundings.
-                // ~4 leaves out layer 2, Unity's Ignore Raycast layer. Anything closer than 1 m
-                // counts as seen.
-                return len < 1f || !Physics.Raycast(eye, dir / len, len - 0.5f, ~4, QueryTriggerInteraction.Ignore);
+                // The default layers leave out Unity's Ignore Raycast layer. Anything closer than
+                // 1 m counts as seen.
+                return len < 1f || !Physics.Raycast(eye, dir / len, len - 0.5f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             }
             catch { return true; }
         }
@@ -496,7 +496,7 @@ namespace EndOfTheWorld
             {
                 // The ray starts 4 m above and reaches 10 m, so ground is found from 4 m above
                 // down to 6 m below the spot. Otherwise the spot is kept.
-                if (Physics.Raycast(p + Vector3.up * 4f, Vector3.down, out var h, 10f, ~4, QueryTriggerInteraction.Ignore))
+                if (Physics.Raycast(p + Vector3.up * 4f, Vector3.down, out var h, 10f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
                     return h.point;
             }
             catch { }

@@ -232,9 +232,8 @@ namespace EndOfTheWorld
 				try
 				{
 					// The ray starts 200 m up and travels 400 m, so ground within 200 m either
-					// side is found. Mask -5 covers every layer except layer 2, Unity's Ignore
-					// Raycast.
-					if (Physics.Raycast(strikePos + Vector3.up * 200f, Vector3.down, out var hit, 400f, -5, QueryTriggerInteraction.Ignore))
+					// side is found. The default layers leave out Unity's Ignore Raycast layer.
+					if (Physics.Raycast(strikePos + Vector3.up * 200f, Vector3.down, out var hit, 400f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
 						strikePos = hit.point;
 				}
 				catch { }

@@ -180,9 +180,9 @@ internal static class Survivors
         try
         {
             // The ray starts 3 above and reaches 8 down, so ground from 3 above to 5 below is
-            // found. Otherwise the point keeps its height. Mask -5 clears only bit 2, Unity's
+            // found. Otherwise the point keeps its height. The default layers leave out Unity's
             // Ignore Raycast layer.
-            if (UnityEngine.Physics.Raycast(w + Vector3.up * 3f, Vector3.down, out var hit, 8f, -5,
+            if (UnityEngine.Physics.Raycast(w + Vector3.up * 3f, Vector3.down, out var hit, 8f, UnityEngine.Physics.DefaultRaycastLayers,
                     UnityEngine.QueryTriggerInteraction.Ignore))
                 w = hit.point;
         }

@@ -21,6 +21,9 @@ namespace UnityEngine
 
     public static class Physics
     {
+        public const int AllLayers = ~0;
+        public const int DefaultRaycastLayers = ~4;
+
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance,
             int layerMask, QueryTriggerInteraction query)
         {
