@@ -452,14 +452,14 @@ namespace EndOfTheWorld
                     if (p == IntPtr.Zero) continue;
                     // The first pointer-sized value at the info pointer is taken as the code
                     // address.
-                    nint addr = *(nint*)(void*)p;
+                    nint addr = *(nint*)p;
                     if (addr == IntPtr.Zero) continue;
                     // This counts how many of the type's methods share each address.
                     occurrences[addr] = occurrences.TryGetValue(addr, out int c) ? c + 1 : 1;
                     if (f.Name.StartsWith(own, System.StringComparison.Ordinal)) ownNames.Add(addr);
                 }
                 foreach (nint addr in ownNames)
-                    if (occurrences[addr] > 1 || Small((byte*)(void*)addr)) return false;
+                    if (occurrences[addr] > 1 || Small((byte*)addr)) return false;
             }
             catch { }
             return true;

@@ -87,7 +87,7 @@ namespace EndOfTheWorld
             catch { }
             // NextPuff and NextBurn start at 0, so the first update in range puffs and burns at
             // once.
-            Fire f2 = new Fire
+            All.Add(new Fire
             {
                 Pos = at,
                 Size = size,
@@ -95,8 +95,7 @@ namespace EndOfTheWorld
                 Started = Time.unscaledTime,
                 Barrel = barrel,
                 Owner = owner
-            };
-            All.Add(f2);
+            });
             return true;
         }
 
@@ -211,7 +210,7 @@ namespace EndOfTheWorld
                             tongue ? g * 0.22f : g * 0.6f, tongue ? g * 0.35f : g * 1.3f,
                             Puffs.R(0.45f, 0.9f), 0.95f, 1.8f, 0.6f, 0f);
                         if (Random.value < (f.Barrel ? 0.1f : 0.3f))
-                            Puffs.Emit(Puffs.Look.DarkSmoke, at + Vector3.up * (1f * f.Size),
+                            Puffs.Emit(Puffs.Look.DarkSmoke, at + Vector3.up * f.Size,
                                 Vector3.up * Puffs.R(1.2f, 2.4f) + new Vector3(Puffs.R(-0.3f, 0.3f), 0, Puffs.R(-0.3f, 0.3f)),
                                 0.6f * f.Size, Puffs.R(2.5f, 4.5f) * f.Size, Puffs.R(4f, 7f), 0.55f, 0.5f, 0.25f, 0f);
                     }

@@ -141,13 +141,12 @@ namespace EndOfTheWorld
                 // Returns early only while the mod is active and has people; the original list is
                 // left as it was.
                 if (__result == null || !State.S.Active || People.List.Count == 0) return;
-                Vector3 hereP = home;
                 foreach (Actor e in People.List)
                 {
                     if (!e.Hostile || e.Dormant || !e.Up) continue;
                     Vector3 p = e.Pos;
                     // Height is flattened out, so a rioter on a roof or a slope still counts.
-                    Vector3 d = p - hereP; d.y = 0f;
+                    Vector3 d = p - home; d.y = 0f;
                     // Counts when within 16 m of home or within 22 m of the property's centre.
                     bool near = d.sqrMagnitude < 16f * 16f;
                     if (!near && prop != null)

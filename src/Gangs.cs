@@ -94,7 +94,7 @@ namespace EndOfTheWorld
                 if (stage == Stage.Riots)
                     wantKillers = Arc.IsNight ? 3 : 0;
                 else if (stage == Stage.Infection || stage == Stage.Final)
-                    wantKillers = Arc.IsNight ? 3 : 3;
+                    wantKillers = 3;
                 // With RiotNumbers 1.5, three killers becomes Math.Round(4.5) = 4.
                 wantKillers = Mathf.RoundToInt(wantKillers * EotwCore.RiotNumbers);
 
@@ -130,14 +130,13 @@ namespace EndOfTheWorld
                     if (Vector3.Distance(a.Pos, me) < 140f) { tooFar = false; break; }
                 // Disbands when empty, when every member is 140 m or more away, or when the group
                 // has expired.
-                if (m.Members.Count == 0 || tooFar || now() > m.Until)
+                if (m.Members.Count == 0 || tooFar || Time.unscaledTime > m.Until)
                 {
                     foreach (Actor a in m.Members)
                         if (Vector3.Distance(a.Pos, me) > 50f || !a.Up) People.PutAway(a);
                     Mobs.RemoveAt(i);
                 }
             }
-            float now() => Time.unscaledTime;
         }
 
         // ---- rioters ----

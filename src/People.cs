@@ -189,17 +189,15 @@ internal static class People
         Shuffle(far);
         foreach (var t in far)
         {
-            var n = t.n;
             if (Scratch.Count >= want) break;
-            Scratch.Add(n);
+            Scratch.Add(t.n);
         }
         // Sorted by descending distance, so the visible people taken are the farthest ones.
         far2.Sort((a, b) => b.d.CompareTo(a.d));
         foreach (var t in far2)
         {
-            var n = t.n;
             if (Scratch.Count >= want) break;
-            Scratch.Add(n);
+            Scratch.Add(t.n);
         }
         // Scratch is reused, so the returned list is overwritten by the next call. It is empty
         // when the registry is missing.

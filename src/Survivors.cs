@@ -235,8 +235,7 @@ internal static class Survivors
         {
             if (a.Side != Side.Survivor || a.Dormant || !a.Up) continue;
             alive++;
-            bool open = f.Hostile;
-            var enemy = Nearby.Enemy(a, 26f, open);
+            var enemy = Nearby.Enemy(a, 26f, f.Hostile);
             if (enemy != null)
             {
                 if (a.Target != enemy || !People.Fighting(a))
