@@ -110,18 +110,18 @@ namespace EndOfTheWorld
             // game's time scale.
             if (Time.unscaledTime < _nextTick) return;
             _nextTick = Time.unscaledTime + 0.5f;
-            var st = State.S;
+            var s = State.S;
 
             // Take the game day as the baseline if none is set yet, then count the game days that passed
-            if (st.LastElapsed <= 0 && HoldTheFort.FortifyApi.Day > 0 && st.StartElapsed > 0)
-                st.LastElapsed = HoldTheFort.FortifyApi.Day;
+            if (s.LastElapsed <= 0 && HoldTheFort.FortifyApi.Day > 0 && s.StartElapsed > 0)
+                s.LastElapsed = HoldTheFort.FortifyApi.Day;
             int gameNow = HoldTheFort.FortifyApi.Day;
             // A jump of several game days adds them all at once. A game day below the baseline is
             // ignored, so the arc day never goes back.
-            if (gameNow > st.LastElapsed)
+            if (gameNow > s.LastElapsed)
             {
-                st.ArcDay += gameNow - st.LastElapsed;
-                st.LastElapsed = gameNow;
+                s.ArcDay += gameNow - s.LastElapsed;
+                s.LastElapsed = gameNow;
             }
 
             int m = Minute;

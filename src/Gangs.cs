@@ -38,14 +38,14 @@ namespace EndOfTheWorld
         private const string Hammer = "Avatar/Equippables/Hammer";
         private const string Knife = "Avatar/Equippables/Knife";
         private const string Bottle = "Avatar/Equippables/BrokenBottle";
-        private const string Bat = "Avatar/Equippables/Baton";
+        private const string Baton = "Avatar/Equippables/Baton";
         private const string Pistol = "Avatar/Equippables/M1911";
         private const string Revolver = "Avatar/Equippables/Revolver";
         private const string Shotgun = "Avatar/Equippables/PumpShotgun";
 
         // The mischief weapon pool: anything that reads as "what people fight with when they
         // break into each other's shops".
-        private static readonly string[] Melee = new[] { Pipe, Hammer, Knife, Bottle, Bat, Pipe };
+        private static readonly string[] Melee = new[] { Pipe, Hammer, Knife, Bottle, Baton, Pipe };
         /// <summary>
         /// Callers index only the first two entries, so members draw a pistol or a revolver; the
         /// shotgun is handed to leaders directly.

@@ -170,8 +170,8 @@ internal static class People
         Scratch.Clear();
         var reg = Il2CppScheduleOne.NPCs.NPCManager.NPCRegistry;
         if (reg == null) return Scratch;
-        var far = new System.Collections.Generic.List<(Il2CppScheduleOne.NPCs.NPC n, float d)>();
-        var far2 = new System.Collections.Generic.List<(Il2CppScheduleOne.NPCs.NPC n, float d)>();
+        var unseen = new System.Collections.Generic.List<(Il2CppScheduleOne.NPCs.NPC n, float d)>();
+        var seen = new System.Collections.Generic.List<(Il2CppScheduleOne.NPCs.NPC n, float d)>();
         for (int i = 0; i < reg.Count; i++)
         {
             var cand = reg[i];
@@ -179,22 +179,22 @@ internal static class People
             float d;
             try { d = Vector3.Distance(cand.transform.position, near); }
             catch { continue; }
-            bool out_ = false;
+            bool hidden = false;
             // Counts as out of sight when indoors, not visible, or farther than minDist. If the
             // read fails, the person counts as in view.
-            try { out_ = cand.isInBuilding || !cand.isVisible || d > minDist; }
+            try { hidden = cand.isInBuilding || !cand.isVisible || d > minDist; }
             catch { }
-            if (out_) far.Add((cand, d)); else far2.Add((cand, d));
+            if (hidden) unseen.Add((cand, d)); else seen.Add((cand, d));
         }
-        Shuffle(far);
-        foreach (var t in far)
+        Shuffle(unseen);
+        foreach (var t in unseen)
         {
             if (Scratch.Count >= want) break;
             Scratch.Add(t.n);
         }
         // Sorted by descending distance, so the visible people taken are the farthest ones.
-        far2.Sort((a, b) => b.d.CompareTo(a.d));
-        foreach (var t in far2)
+        seen.Sort((a, b) => b.d.CompareTo(a.d));
+        foreach (var t in seen)
         {
             if (Scratch.Count >= want) break;
             Scratch.Add(t.n);
@@ -455,7 +455,7 @@ internal static class People
     // after 45 s when the player is more than 35 m off, after 120 s regardless.
     public static void Tidy()
     {
-        var pProb = Gfx.PlayerPos();
+        var me = Gfx.PlayerPos();
         var now = Time.unscaledTime;
         foreach (var a in List)
         {
@@ -465,7 +465,7 @@ internal static class People
             // The first tick down only stamps the time and fires OnDown. Putting away is judged
             // from the next tick on.
             if (a.DownSince <= 0f) { a.DownSince = now; OnDown(a); continue; }
-            float d = Vector3.Distance(a.Pos, pProb);
+            float d = Vector3.Distance(a.Pos, me);
             // Example: someone down for 60 s with the player 20 m off stays; they are put away
             // once past 120 s, wherever the player is.
             if (now - a.DownSince > 45f && (d > 35f || now - a.DownSince > 120f)) PutAway(a);

@@ -205,7 +205,7 @@ internal static class Survivors
             if (a == null) break;
             a.Fort = f;
             a.Home = pos;
-            a.Weapon = i == 0 ? Rifle : (UnityEngine.Random.value < 0.5f ? Pistol : Revolver);
+            a.Weapon = i == 0 ? Shotgun : (UnityEngine.Random.value < 0.5f ? Pistol : Revolver);
             try { a.Combat?.SetWeapon(a.Weapon); } catch { }
             try { a.Npc.Movement.FacePoint(pos + f.Out * 10f, 0.5f); } catch { }
             Loot.Stash(a, false);
@@ -213,7 +213,7 @@ internal static class Survivors
         }
     }
 
-    private const string Rifle = "Avatar/Equippables/PumpShotgun";
+    private const string Shotgun = "Avatar/Equippables/PumpShotgun";
     private const string Pistol = "Avatar/Equippables/M1911";
     private const string Revolver = "Avatar/Equippables/Revolver";
 
@@ -266,13 +266,13 @@ internal static class Survivors
         {
             f.Fallen = true;
             f.FellAt = now;
-            bool maybe = false;
+            bool rioterNear = false;
             foreach (var a in People.List)
                 if (a.Side == Side.Rioter && a.Up && !a.Dormant && Vector3.Distance(a.Pos, f.Door) < 25f)
-                    maybe = true;
+                    rioterNear = true;
             // A fort is overrun only at night with a live rioter within 25 of the door. Otherwise
             // a hostile fort's fall simply opens its crate.
-            if (maybe && Arc.IsNight)
+            if (rioterNear && Arc.IsNight)
             {
                 Radio.Say("We've lost the house at " + f.Name + ". They're inside. God help them.");
                 HoldTheFort.FortifyApi.Notify("A fort has fallen", "The survivors at " + f.Name + " were overrun.");
