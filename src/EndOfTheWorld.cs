@@ -16,7 +16,7 @@ namespace EndOfTheWorld
         private sealed class Puff
         {
             public GameObject Go;
-            public Renderer R;
+            public Renderer Renderer;
             public Look Kind;
             public Vector3 Pos, Vel;
             public float Born, Life, Size0, Size1, Alpha, Spin, Rise, Drag, Stretch;
@@ -32,7 +32,7 @@ namespace EndOfTheWorld
         private static Texture2D _soft, _flame;
         private static readonly Random Rng = new Random();
 
-        public static float R(float a, float b) { return a + (float)Rng.NextDouble() * (b - a); }
+        public static float Range(float a, float b) { return a + (float)Rng.NextDouble() * (b - a); }
         public static int Count { get { return Live.Count; } }
 
         public static void Emit(Look kind, Vector3 at, Vector3 vel, float size0, float size1,
@@ -56,13 +56,13 @@ namespace EndOfTheWorld
             bool flamey = kind == Look.Flame || kind == Look.Ember;
             // Spin is in degrees per second and is multiplied by age in Update. Flames and embers
             // turn far more slowly than smoke.
-            p.Spin = flamey ? R(-6f, 6f) : R(-40f, 40f);
-            p.Stretch = kind == Look.Flame ? R(1.5f, 2.2f) : 1f;
+            p.Spin = flamey ? Range(-6f, 6f) : Range(-40f, 40f);
+            p.Stretch = kind == Look.Flame ? Range(1.5f, 2.2f) : 1f;
             p.Go.transform.position = at;
             p.Go.transform.localScale = Vector3.zero;
             // Band 0 is only a placeholder. The first Update after birth picks the band from the
             // fade.
-            p.R.sharedMaterial = Mats[kind][0];
+            p.Renderer.sharedMaterial = Mats[kind][0];
             p.Go.SetActive(true);
             Live.Add(p);
         }
@@ -80,7 +80,7 @@ namespace EndOfTheWorld
                 try { r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; r.receiveShadows = false; }
                 catch { }
                 go.SetActive(false);
-                return new Puff { Go = go, R = r };
+                return new Puff { Go = go, Renderer = r };
             }
             catch { return null; }
         }
@@ -130,7 +130,7 @@ namespace EndOfTheWorld
                 // fade 0.27 rounds to 2, giving alpha 0.3.
                 int band = Mathf.Clamp(Mathf.RoundToInt(fade * 9f), 0, 9);
                 var m = Mats[p.Kind][band];
-                if (p.R.sharedMaterial != m) p.R.sharedMaterial = m;   // one material per look and band, never per puff
+                if (p.Renderer.sharedMaterial != m) p.Renderer.sharedMaterial = m;   // one material per look and band, never per puff
             }
         }
 

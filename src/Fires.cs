@@ -20,7 +20,7 @@ namespace EndOfTheWorld
             public float NextPuff;
             public float NextBurn;
             public float Started;
-            public Light L;
+            public Light Light;
             public AudioSource Crackle;
             public bool Barrel;
             public GameObject Owner;     // a barrel's parent, so the fire goes with it
@@ -171,11 +171,11 @@ namespace EndOfTheWorld
                 float toMe = Vector3.Distance(f.Pos, meAt);
                 bool near = toMe < 140f;
                 bool close = toMe < 60f;
-                if (close && f.L == null) MakeLight(f);
-                else if (!close && f.L != null)
+                if (close && f.Light == null) MakeLight(f);
+                else if (!close && f.Light != null)
                 {
-                    Object.Destroy(f.L.gameObject);
-                    f.L = null;
+                    Object.Destroy(f.Light.gameObject);
+                    f.Light = null;
                 }
                 // Starts under 35 m and stops at 38 m. The 3 m gap stops the sound toggling at the
                 // edge.
@@ -187,8 +187,8 @@ namespace EndOfTheWorld
                     Object.Destroy(f.Crackle.gameObject);
                     f.Crackle = null;
                 }
-                if (f.L != null)
-                    f.L.intensity = (2.2f + Mathf.PerlinNoise(now * 8f, i * 3.1f) * 2.4f)
+                if (f.Light != null)
+                    f.Light.intensity = (2.2f + Mathf.PerlinNoise(now * 8f, i * 3.1f) * 2.4f)
                         * Mathf.Clamp(f.Size, 0.4f, 1.5f);
                 if (near)
                 {
@@ -203,16 +203,16 @@ namespace EndOfTheWorld
                         float size = 0.7f * f.Size;
                         Vector2 r = Random.insideUnitCircle * size;
                         Vector3 at = f.Pos + new Vector3(r.x, 0.05f, r.y);
-                        float g = Puffs.R(0.5f, 1f) * f.Size;
+                        float g = Puffs.Range(0.5f, 1f) * f.Size;
                         bool tongue = Random.value < 0.15f;
                         Puffs.Emit(tongue ? Puffs.Look.Flame : Puffs.Look.Ember, at,
-                            new Vector3(Puffs.R(-0.2f, 0.2f), Puffs.R(1f, 2.4f), Puffs.R(-0.2f, 0.2f)),
+                            new Vector3(Puffs.Range(-0.2f, 0.2f), Puffs.Range(1f, 2.4f), Puffs.Range(-0.2f, 0.2f)),
                             tongue ? g * 0.22f : g * 0.6f, tongue ? g * 0.35f : g * 1.3f,
-                            Puffs.R(0.45f, 0.9f), 0.95f, 1.8f, 0.6f, 0f);
+                            Puffs.Range(0.45f, 0.9f), 0.95f, 1.8f, 0.6f, 0f);
                         if (Random.value < (f.Barrel ? 0.1f : 0.3f))
                             Puffs.Emit(Puffs.Look.DarkSmoke, at + Vector3.up * f.Size,
-                                Vector3.up * Puffs.R(1.2f, 2.4f) + new Vector3(Puffs.R(-0.3f, 0.3f), 0, Puffs.R(-0.3f, 0.3f)),
-                                0.6f * f.Size, Puffs.R(2.5f, 4.5f) * f.Size, Puffs.R(4f, 7f), 0.55f, 0.5f, 0.25f, 0f);
+                                Vector3.up * Puffs.Range(1.2f, 2.4f) + new Vector3(Puffs.Range(-0.3f, 0.3f), 0, Puffs.Range(-0.3f, 0.3f)),
+                                0.6f * f.Size, Puffs.Range(2.5f, 4.5f) * f.Size, Puffs.Range(4f, 7f), 0.55f, 0.5f, 0.25f, 0f);
                     }
                     // Only car fires harm, every 0.5 s, and only inside the 140 m band.
                     if (now >= f.NextBurn && !f.Barrel)
@@ -232,11 +232,11 @@ namespace EndOfTheWorld
                 GameObject go = new GameObject("EOTW_FireLight");
                 // Not parented, so the light stays at the fire's spot. Range for a car is 12.5 m.
                 go.transform.position = f.Pos + Vector3.up * (0.9f * Mathf.Max(0.5f, f.Size));
-                f.L = go.AddComponent<Light>();
-                f.L.type = LightType.Point;
-                f.L.color = new Color(1f, 0.5f, 0.16f);
-                f.L.range = 10f * Mathf.Clamp(f.Size, 0.5f, 1.5f);
-                f.L.shadows = LightShadows.None;
+                f.Light = go.AddComponent<Light>();
+                f.Light.type = LightType.Point;
+                f.Light.color = new Color(1f, 0.5f, 0.16f);
+                f.Light.range = 10f * Mathf.Clamp(f.Size, 0.5f, 1.5f);
+                f.Light.shadows = LightShadows.None;
             }
             catch { }
         }
@@ -258,9 +258,9 @@ namespace EndOfTheWorld
         /// </summary>
         private static void Kill(Fire f)
         {
-            try { if (f.L != null) Object.Destroy(f.L.gameObject); } catch { }
+            try { if (f.Light != null) Object.Destroy(f.Light.gameObject); } catch { }
             try { if (f.Crackle != null) Object.Destroy(f.Crackle.gameObject); } catch { }
-            f.L = null;
+            f.Light = null;
             f.Crackle = null;
         }
     }

@@ -21,8 +21,8 @@ namespace EndOfTheWorld
             Type fort = fyb.GetType("HoldTheFort.FortApp");
             FieldInfo feats = fort == null ? null
                 : fort.GetField("Features", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-            Type fT = fyb.GetType("HoldTheFort.FortFeature");
-            if (fT == null || feats == null)
+            Type featureType = fyb.GetType("HoldTheFort.FortFeature");
+            if (featureType == null || feats == null)
             {
                 EotwCore.Warn("Fort app: its list of rows wasn't found, so start the end from the settings instead.");
                 return;
@@ -31,17 +31,17 @@ namespace EndOfTheWorld
             IList list = feats.GetValue(null) as IList;
             if (list == null) return;
             foreach (object o in list)
-                if ((fT.GetField("Id")?.GetValue(o) as string) == "EndOfTheWorld") return;   // already in
+                if ((featureType.GetField("Id")?.GetValue(o) as string) == "EndOfTheWorld") return;   // already in
             // True allows a non-public parameterless constructor.
-            object row = Activator.CreateInstance(fT, true);
-            Set(fT, row, "Id", "EndOfTheWorld");
-            Set(fT, row, "Name", "End Of The World");
-            Set(fT, row, "Info", "The slow end of the world, in this save only: storms, riots, the infection. Survive the nights.");
+            object row = Activator.CreateInstance(featureType, true);
+            Set(featureType, row, "Id", "EndOfTheWorld");
+            Set(featureType, row, "Name", "End Of The World");
+            Set(featureType, row, "Info", "The slow end of the world, in this save only: storms, riots, the infection. Survive the nights.");
             // Delegate types must match the row's field types, or SetValue throws out to the
             // caller's warning. Fields missing from the row are skipped.
-            Set(fT, row, "Value", (Func<string>)ButtonText);
-            Set(fT, row, "Cycle", (Action)Clicked);
-            Set(fT, row, "Status", (Func<string>)StatusText);
+            Set(featureType, row, "Value", (Func<string>)ButtonText);
+            Set(featureType, row, "Cycle", (Action)Clicked);
+            Set(featureType, row, "Status", (Func<string>)StatusText);
             // Index 0 puts this row first.
             list.Insert(0, row);
             EotwCore.Msg("Fort app: End Of The World row added.");

@@ -250,8 +250,8 @@ namespace EndOfTheWorld
                 float breath = ((float)rnd.NextDouble() * 2 - 1);
                 float src = saw * 0.7f + breath * 0.45f;
                 // a resonance sweeping down over the clip
-                float f0_ = SafeMath.Lerp(900f, 450f, x) / Rate * 2 * SafeMath.PI;
-                c = src - a - 0.25f * b; b += f0_ * c; a += f0_ * b;               // state-variable low-pass
+                float cutoff = SafeMath.Lerp(900f, 450f, x) / Rate * 2 * SafeMath.PI;
+                c = src - a - 0.25f * b; b += cutoff * c; a += cutoff * b;               // state-variable low-pass
                 float env = SafeMath.Clamp01(t / 0.18f) * SafeMath.Clamp01((secs - t) / 0.35f);
                 d[i] = SafeMath.Clamp((b * 0.9f + a * 0.25f) * env * 0.8f, -1f, 1f);
             }

@@ -294,7 +294,7 @@ namespace EndOfTheWorld
                 // its NPC, went dormant or left People.List.
                 if (a?.Npc == null || a.Dormant || !People.List.Contains(a)) continue;
                 People.Turn(a, Side.Zombie, Kind.Normal);
-                Zombies.SetupPublic(a);
+                Zombies.Setup(a);
                 Sfx.At(a.Pos, "groan3", 0.9f, 30f);
                 EotwCore.Msg($"{a.Name} got back up as one of the infected.");
             }
@@ -459,7 +459,7 @@ namespace EndOfTheWorld
                 var a = People.Spawn(side, kind, spot, p);
                 // Stops at the first failed spawn, so later sides are not shown.
                 if (a == null) { EotwCore.Msg("Dev: no free townsperson to show."); break; }
-                if (side == Side.Zombie) Zombies.SetupPublic(a);
+                if (side == Side.Zombie) Zombies.Setup(a);
                 a.Dormant = false;
                 try { a.Npc.Movement.FacePoint(p, 0.3f); } catch { }
                 StandStill.Add(a);

@@ -60,7 +60,7 @@ namespace EndOfTheWorld
                 if (a == null) break;
                 Waiting.Dequeue();
                 a.Wave = wave;
-                SetupPublic(a);
+                Setup(a);
             }
 
             foreach (Actor a in People.List)
@@ -110,7 +110,7 @@ namespace EndOfTheWorld
         }
 
         // Makes an actor already on the zombie side a zombie in the world.
-        public static void SetupPublic(Actor a)
+        public static void Setup(Actor a)
         {
             if (a?.Npc == null) return;
             // Bare hands.
@@ -133,7 +133,7 @@ namespace EndOfTheWorld
         public static void Spawn(Kind kind, Vector3 at)
         {
             Actor a = People.Spawn(Side.Zombie, kind, at, Gfx.PlayerPos());
-            if (a != null) SetupPublic(a);
+            if (a != null) Setup(a);
         }
     }
 }
