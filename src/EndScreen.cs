@@ -215,10 +215,10 @@ namespace EndOfTheWorld
         private static void DrawDev(Rect r, float s)
         {
             // Five buttons separated by four 10*s gaps, so 40*s is removed before dividing.
-            float bwk = (r.width - 40 * s) / 5;
+            float bw = (r.width - 40 * s) / 5;
             // Each call returns the next slot and advances i, so the call order sets left-to-right
             // placement.
-            int i = 0; Rect Slot() { Rect rr = new Rect(r.x + i * (bwk + 10 * s), r.y, bwk, r.height); i++; return rr; }
+            int i = 0; Rect Slot() { Rect rr = new Rect(r.x + i * (bw + 10 * s), r.y, bw, r.height); i++; return rr; }
             if (Button(Slot(), "Dev: next day")) World.DevNextDay();
             if (Button(Slot(), "Dev: 7:55 PM")) World.DevTime(1955);
             if (Button(Slot(), "Dev: wave now")) { Arc.DevWaveNow(); Close(); }
@@ -282,29 +282,29 @@ namespace EndOfTheWorld
             Line(b, ref y, f.Helped ? "\"You helped us through the night. Best prices for you.\"" : "\"Cash only. Or product, if you've got it: we'll pay double.\"", 17, Text, 30);
             Line(b, ref y, "Your cash: $" + cash.ToString("N0"), 16, Dim, 34);
 
-            float g2 = (b.width - 20 * s) / 2f, bh2 = 46 * s;
+            float bw = (b.width - 20 * s) / 2f, bh = 46 * s;
             for (int i = 0; i < Goods.Length; i++)
             {
                 var gd = Goods[i];
                 int price = Mathf.RoundToInt(gd.price * discount);
                 // Two columns: i % 2 picks the column and i / 2 the row.
-                Rect r = new Rect(b.x + (i % 2) * (g2 + 20 * s), y + (i / 2) * (bh2 + 10 * s), g2, bh2);
+                Rect r = new Rect(b.x + (i % 2) * (bw + 20 * s), y + (i / 2) * (bh + 10 * s), bw, bh);
                 bool can = cash >= price;
                 // Cash is only taken once Loot.Give succeeds. On failure its message is shown, or
                 // a default when it gives none.
                 if (Button(r, gd.label + "   $" + price, can)) { if (Loot.Give(gd.id, gd.amount, out string what)) { try { Money.ChangeCashBalance(-price, true, true); } catch { } _note = "Bought " + what + "."; } else _note = what ?? "No room in your pockets."; }
             }
             // Reserves three rows, which fits the six goods in two columns.
-            y += 3 * (bh2 + 10 * s) + 10 * s;
+            y += 3 * (bh + 10 * s) + 10 * s;
 
-            if (Button(new Rect(b.x, y, g2, bh2), "Sell them 1 of the product in your hand")) _note = SellProduct();
+            if (Button(new Rect(b.x, y, bw, bh), "Sell them 1 of the product in your hand")) _note = SellProduct();
             // Helped forts give a survivor for free; others charge 400. No more than two allies
             // are allowed at once.
             int fee = f.Helped ? 0 : 400;
             bool canTakeOne = Allies.Count < 2 && cash >= fee;
             // The fee is only charged when Recruit succeeds.
-            if (Button(new Rect(b.x + g2 + 20 * s, y, g2, bh2), Allies.Count >= 2 ? "Two are already with you" : "Take one with you  " + (fee == 0 ? "(free)" : "$" + fee), canTakeOne)) { if (Survivors.Recruit(f)) { if (fee > 0) { try { S1API.Money.Money.ChangeCashBalance(-fee, true, true); } catch { } } _note = "One of them grabs a gun and comes with you."; } else _note = "Nobody can be spared right now."; }
-            y += bh2 + 16 * s;
+            if (Button(new Rect(b.x + bw + 20 * s, y, bw, bh), Allies.Count >= 2 ? "Two are already with you" : "Take one with you  " + (fee == 0 ? "(free)" : "$" + fee), canTakeOne)) { if (Survivors.Recruit(f)) { if (fee > 0) { try { Money.ChangeCashBalance(-fee, true, true); } catch { } } _note = "One of them grabs a gun and comes with you."; } else _note = "Nobody can be spared right now."; }
+            y += bh + 16 * s;
             if (!string.IsNullOrEmpty(_note)) Line(b, ref y, _note, 16, Hot, 30);
 
             if (Button(new Rect(b.xMax - 260 * s, b.yMax - 50 * s, 260 * s, 50 * s), "Leave")) Close();
@@ -353,7 +353,7 @@ namespace EndOfTheWorld
             float y = b.y;
             float cash = 0; try { cash = Money.GetCashBalance(); } catch { }
             // Flat 300 up to day 3, then 150 more per day. Example: day 5 costs 300 + 150*2 = 600.
-            int fee = 300 + 150 * UnityEngine.Mathf.Max(0, Arc.Day - 3);
+            int fee = 300 + 150 * Mathf.Max(0, Arc.Day - 3);
             Line(b, ref y, "Martial law checkpoint", 26, Hot, 44, true);
             Line(b, ref y, Cops.Bribed ? "\"We've got an understanding. Stay out of our sights tonight anyway.\"" : "\"Curfew's at nine and my boys shoot anything that moves. Unless they've been told not to. $" + fee + " and they won't see you tonight.\"", 18, Text, 80);
             Line(b, ref y, "\"And word is the infection started out east. If you hear the radio say evacuate: you head for the convoy, you don't stop.\"", 16, Dim, 60);
