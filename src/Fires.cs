@@ -49,11 +49,19 @@ namespace EndOfTheWorld
         /// <summary>A fire. Barrels are always added. Other sources respect the fire cap.</summary>
         public static bool Start(Vector3 at, float seconds, float size, bool barrel = false, GameObject owner = null)
         {
-            // The cap counts every fire but only evicts non-barrel ones, oldest first, and not for
-            // a start that extends a fire nearby. If every fire is a barrel, the start fails.
+            // 6.25 is 2.5 squared. A start within 2.5 m of any fire only extends that fire's end
+            // time, never shortens it, and keeps its size and kind.
+            foreach (Fire f in All)
+                if ((f.Pos - at).sqrMagnitude < 6.25f)
+                {
+                    f.Until = Mathf.Max(f.Until, Time.unscaledTime + seconds);
+                    return true;
+                }
+            // The cap counts every fire but only evicts non-barrel ones, oldest first, so a start
+            // that extends a fire nearby never evicts. If every fire is a barrel, the start fails.
             // With the cap at 0 and no car fire burning, every non-barrel start that extends no
             // fire returns false.
-            if (!barrel && All.Count >= EotwCore.MaxFires && !All.Exists(f => (f.Pos - at).sqrMagnitude < 6.25f))
+            if (!barrel && All.Count >= EotwCore.MaxFires)
             {
                 Fire oldest = null;
                 foreach (Fire f in All)
@@ -65,14 +73,6 @@ namespace EndOfTheWorld
                 Kill(oldest);
                 All.Remove(oldest);
             }
-            // 6.25 is 2.5 squared. A start within 2.5 m of any fire only extends that fire's end
-            // time, never shortens it, and keeps its size and kind.
-            foreach (Fire f in All)
-                if ((f.Pos - at).sqrMagnitude < 6.25f)
-                {
-                    f.Until = Mathf.Max(f.Until, Time.unscaledTime + seconds);
-                    return true;
-                }
             // Sit on the ground below, not in mid-air.
             try
             {
