@@ -85,7 +85,9 @@ namespace EndOfTheWorld.Tests
         {
             var fort = RiotsWithAFort();
             foreach (var a in fort.People.ToList()) Play.Do($"hit {a.Name} 500");
-            Assert.Contains("[notice] Fort taken:", Play.Do("wait 2"));
+            Play.Do("wait 2");
+            // The fort's 0.6 s watch may fall within the last hit, so all printed since the start is searched.
+            Assert.Contains("[notice] Fort taken:", Play.Since);
             Assert.Contains("They're down. What they had is yours.", Play.Use(fort.Crate) + Play.Do("screen"));
             Assert.Contains("You took:", Play.Do("click Take their supplies", "screen"));
             Assert.DoesNotContain("[Take their supplies]", Play.Do("screen"));
